@@ -74,6 +74,9 @@ class Launcher : Window
     double progress, progressCap, shown;
     DispatcherTimer progressTimer, slideTimer;
 
+    [STAThread]
+    static void Main() { new Application().Run(new Launcher()); }
+
     public Launcher()
     {
         Title = "Clinkerworks Launcher";
@@ -484,7 +487,11 @@ class Launcher : Window
             if (installing
                 && MessageBox.Show(this, "Clinkerworks is still downloading. Stop and close?\n\nNext time it picks up where it left off.",
                     "Clinkerworks Launcher", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                // The close button has faded the window out; bring it back.
                 e.Cancel = true;
+                root.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(200)));
+            }
         };
         RefreshState();
 
@@ -1239,8 +1246,7 @@ class Launcher : Window
             try
             {
                 plan = Plan(m, false, null);
-                // This check ignores the version field. Only file differences mark an update here.
-                need = plan.Files.Count > 0 || plan.Deletes.Count > 0;
+                need = plan.Files.Count > 0 || plan.Deletes.Count > 0 || InstalledVersion() != m.Version;
                 bytes = plan.Blobs.Sum(delegate(string b) { return m.Blobs[b].Size; });
             }
             catch { }
