@@ -1214,9 +1214,11 @@ class Launcher : Window
                 // Shuffle: live launcher aside, the verified new one in, start it, quit.
                 if (File.Exists(old)) File.Delete(old);
                 // A running exe can be renamed but not deleted. The live file is moved to .old,
-                // which CleanupOldExe removes on the next launch.
+                // which CleanupOldExe removes on the next launch. If the new one can't be moved in,
+                // the live file is put back so the launcher is never left missing.
                 File.Move(self, old);
-                File.Move(fresh, self);
+                try { File.Move(fresh, self); }
+                catch { File.Move(old, self); throw; }
                 Process.Start(new ProcessStartInfo(self) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(self) });
                 Dispatcher.BeginInvoke((Action)delegate { Application.Current.Shutdown(); });
             }
