@@ -40,8 +40,8 @@ class Launcher : Window
     public const int LauncherBuild = 1;
 
     static readonly Color EmberC = Color.FromRgb(242, 122, 46);
-    static readonly System.Windows.Media.Brush Dim = Frozen(new SolidColorBrush(Color.FromRgb(210, 198, 186)));
-    static readonly System.Windows.Media.Brush ErrorBrush = Frozen(new SolidColorBrush(Color.FromRgb(255, 138, 106)));
+    static readonly Brush Dim = Frozen(new SolidColorBrush(Color.FromRgb(210, 198, 186)));
+    static readonly Brush ErrorBrush = Frozen(new SolidColorBrush(Color.FromRgb(255, 138, 106)));
 
     // The five key-art stills and their captions.
     static readonly string[][] Slides = new string[][]
@@ -155,7 +155,7 @@ class Launcher : Window
 
     static T Frozen<T>(T f) where T : Freezable { f.Freeze(); return f; }
 
-    static System.IO.Stream Resource(string name)
+    static Stream Resource(string name)
     {
         var s = typeof(Launcher).Assembly.GetManifestResourceStream(name);
         if (s == null) throw new FileNotFoundException(name);
