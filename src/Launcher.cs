@@ -1128,7 +1128,7 @@ class Launcher : Window
         if (Environment.GetEnvironmentVariable("CLINKER_NO_SHORTCUTS") == "1") return;
         try
         {
-            string self = Process.GetCurrentProcess().MainModule.FileName;
+            string self = MyExe;
             string exe = Path.Combine(InstallRoot, "Clinkerworks Launcher.exe");
             Directory.CreateDirectory(InstallRoot);
             // The launcher is copied to a fixed path so the shortcuts keep working even if the
